@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Diagnostics;
 using System.Linq;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -29,6 +30,7 @@ namespace Intel.Deployment.Branding
         private const string Prefix_InstallDeviceBrandings = " ** InstallDeviceBrandings ** ";
         
         private const string id_MsiDbexe        = "MsiDb.exe";
+        private const string id_DriversCab      = "Drivers.cab";
         private const string id_NameColumn      = "Name";
         private const string id_DataColumn      = "Data";
 
@@ -281,6 +283,25 @@ namespace Intel.Deployment.Branding
                 }
             }
             throw new Exception("MsiDB.exe record not found in Binary table of database.");
+        }
+
+        private static string ExtractDrivers(Session session, string temporaryFolder, string msidb)
+        {
+            string arguments = string.Format("-d \"{0}\" -f \"{1}\" -x {2}", GetDatabaseLocation_Immediate(session), temporaryFolder, id_DriversCab);
+            Log.WriteLine("Running: {0} {1}", msidb, arguments);
+            using (Process process = Process.Start(new ProcessStartInfo(msidb, arguments) { UseShellExecute = false, CreateNoWindow = true }))
+            {
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new Exception(string.Format("Extracting '{0}' failed, MsiDb.exe exit code: {1}", id_DriversCab, process.ExitCode));
+                }
+            }
+
+            string driversFolder = GetDriversFolder(temporaryFolder);
+            new CabInfo(Path.Combine(temporaryFolder, id_DriversCab)).Unpack(driversFolder, UnpackProgress);
+            Log.WriteLine("Successfully extracted '{0}' to '{1}'", id_DriversCab, driversFolder);
+            return driversFolder;
         }
 
         [CustomAction]

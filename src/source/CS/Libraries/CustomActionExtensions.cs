@@ -91,6 +91,11 @@ namespace Intel
 
         #region GENERAL
 
+        public static bool IsNullOrWhiteSpace(this string value)
+        {
+            return string.IsNullOrWhiteSpace(value);
+        }
+
         public static void Split<T>(this List<T> list, Func<T, bool> expression, out List<T> trueList, out List<T> falseList)
         {
             trueList = new List<T>();
