@@ -20,7 +20,7 @@ public class CustomActionsTests : IDisposable
     {
         Directory.CreateDirectory(Path.Combine(folder, "Binary"));
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MsiDb.exe"), Path.Combine(folder, "Binary", "MsiDb.exe"));
-        Write("Property.idt", "Property|Value", "s72|l0", "Property|Property", "ProductCode|" + productCode, "INSTALLFOLDER|/opt/Branding");
+        Write("Property.idt", "Property|Value", "s72|l0", "Property|Property", "ProductCode|" + productCode);
         Write("Component.idt", "Component", "s72", "Component|Component", "cmpDB_A", "cmpDB_B", "cmpDB_C", "cmpDB_D", "cmpDB_E");
         Write("Binary.idt", "Name|Data", "s72|v0", "Binary|Name", "MsiDb.exe|MsiDb.exe");
         Write("DeviceBranding.idt", "ID|Component_|HardwareID|Enumerator|VendorID|DeviceID|Description", "s72|s72|S255|S72|S72|S72|l255", "DeviceBranding|ID",
