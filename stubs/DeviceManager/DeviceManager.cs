@@ -117,15 +117,14 @@ namespace Intel.Tools.DeviceManager
             var map = new Dictionary<string, List<string>>();
             foreach (string infFile in infFiles)
             {
-                Dictionary<string, List<string>> sections = ReadSections(infFile);
+                ILookup<string, string> sections = ReadSections(infFile);
                 var hardwareIDs = new List<string>();
-                List<string> lines;
-                foreach (string manufacturer in sections.TryGetValue("Manufacturer", out lines) ? lines : new List<string>())
+                foreach (string manufacturer in sections["Manufacturer"])
                 {
                     string[] parts = ValueOf(manufacturer).Split(',').Select(part => part.Trim()).ToArray();
                     foreach (string models in parts.Take(1).Concat(parts.Skip(1).Select(target => parts[0] + "." + target)))
                     {
-                        foreach (string model in sections.TryGetValue(models, out lines) ? lines : new List<string>())
+                        foreach (string model in sections[models])
                         {
                             hardwareIDs.AddRange(ValueOf(model).Split(',').Skip(1).Select(id => id.Trim()).Where(id => id != ""));
                         }
@@ -141,28 +140,25 @@ namespace Intel.Tools.DeviceManager
             return line.Substring(line.IndexOf('=') + 1);
         }
 
-        private static Dictionary<string, List<string>> ReadSections(string infFile)
+        // Each section's lines, by the section's name in any case; comments after ';' left out.
+        private static ILookup<string, string> ReadSections(string infFile)
         {
-            var sections = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-            List<string> section = null;
+            var lines = new List<KeyValuePair<string, string>>();
+            string section = null;
             foreach (string raw in File.ReadAllLines(infFile))
             {
                 string line = raw.Split(';')[0].Trim();
                 Match name = Regex.Match(line, @"^\[(.+)\]$");
                 if (name.Success)
                 {
-                    string key = name.Groups[1].Value.Trim();
-                    if (!sections.TryGetValue(key, out section))
-                    {
-                        sections[key] = section = new List<string>();
-                    }
+                    section = name.Groups[1].Value.Trim();
                 }
                 else if (line != "" && section != null)
                 {
-                    section.Add(line);
+                    lines.Add(new KeyValuePair<string, string>(section, line));
                 }
             }
-            return sections;
+            return lines.ToLookup(line => line.Key, line => line.Value, StringComparer.OrdinalIgnoreCase);
         }
     }
 }

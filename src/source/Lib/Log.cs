@@ -17,7 +17,7 @@ namespace Intel.Deployment.Branding
 
         public static void WriteLine(string message)
         {
-            if (!_Enabled || _Writer == null)
+            if (!_Enabled)
             {
                 return;
             }
