@@ -66,6 +66,10 @@ public class CustomActionsTests : IDisposable
         var withoutPath = Msiexec("IIF_MSI_SWITCHES=overall", "SetTargetPath");
         Assert.Equal(0, withoutPath.exitCode);
         Assert.DoesNotContain("INSTALLFOLDER", withoutPath.output);
+
+        var invalidPath = Msiexec("IIF_MSI_SWITCHES=path:bad\0path", "SetTargetPath");
+        Assert.Equal(0, invalidPath.exitCode);
+        Assert.Contains("Unable to set target folder.", invalidPath.output);
     }
 
     [Fact]

@@ -63,7 +63,7 @@ namespace Intel.Deployment.Branding {
                 } catch (Exception e) {
                     Log.WriteLine("Unable to set target folder.");
                     Log.WriteLine("Current:   " + Session["INSTALLFOLDER"]);
-                    Log.WriteLine("Requested: " + Path.GetFullPath(TargetPath));
+                    Log.WriteLine("Requested: " + TargetPath);
                     Log.WriteException(e);
                 }
             }
