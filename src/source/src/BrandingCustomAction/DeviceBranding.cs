@@ -108,7 +108,7 @@ namespace Intel.Deployment.Branding
         internal static List<DeviceBranding> GetAllBrandings(Session session, DeviceList deviceList)
         {
             var brandings = new List<DeviceBranding>();
-            using (var view = Extensions.OpenView(session, "DeviceBranding"))
+            using (var view = session.OpenView("DeviceBranding"))
             {
                 view.Execute();
                 try
